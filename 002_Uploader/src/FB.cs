@@ -19,11 +19,24 @@ namespace Uploader
         public static string accessToken = "";
         public static INetworkProvider networkProvider = new WebClientProvider();
 
+        public static string GraphURL
+        {
+            get
+            {
+                var url = Environment.GetEnvironmentVariable("UNITY_FACEBOOK_GRAPH_URL");
+                if (!string.IsNullOrEmpty(url))
+                {
+                    return url;
+                }
+                return "https://graph.facebook.com/";
+            }
+        }
+
         public static string CreateSessionURL
         {
             get
             {
-                return "https://graph.facebook.com/" + appId + "/upload_sessions/";
+                return GraphURL + appId + "/upload_sessions/";
             }
         }
 
@@ -33,7 +46,7 @@ namespace Uploader
             {
                 // The token travels in the query string here, and the comma-joined hashes are
                 // appended after sha256_list=.
-                return "https://graph.facebook.com/app_asset_segments/?access_token=" + accessToken + "&sha256_list=";
+                return GraphURL + "app_asset_segments/?access_token=" + accessToken + "&sha256_list=";
             }
         }
 
@@ -41,7 +54,7 @@ namespace Uploader
         {
             get
             {
-                return "https://graph.facebook.com/" + appId + "/upload_segments/";
+                return GraphURL + appId + "/upload_segments/";
             }
         }
 
@@ -49,7 +62,7 @@ namespace Uploader
         {
             get
             {
-                return "https://graph.facebook.com/" + appId + "/asset_segments/";
+                return GraphURL + appId + "/asset_segments/";
             }
         }
 
@@ -57,7 +70,7 @@ namespace Uploader
         {
             get
             {
-                return "https://graph.facebook.com/" + appId + "/segmented_assets/";
+                return GraphURL + appId + "/segmented_assets/";
             }
         }
 
