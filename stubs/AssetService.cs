@@ -41,10 +41,11 @@ public class AssetService(long appId, string accessToken, string outputFolder)
             var form = await request.ReadFormAsync();
             if (form["access_token"] != accessToken || form.Files.Count != 1)
                 return Error("A segment and a valid access token are required");
-            var data = new MemoryStream();
-            await form.Files[0].CopyToAsync(data);
-            var id = idsByHash.GetOrAdd(Convert.ToHexStringLower(SHA256.HashData(data.ToArray())), _ => Interlocked.Increment(ref lastId));
-            segments[id] = data.ToArray();
+            var stream = new MemoryStream();
+            await form.Files[0].CopyToAsync(stream);
+            var data = stream.ToArray();
+            var id = idsByHash.GetOrAdd(Convert.ToHexStringLower(SHA256.HashData(data)), _ => Interlocked.Increment(ref lastId));
+            segments[id] = data;
             Interlocked.Increment(ref Uploads);
             return Results.Json(new { segment_id = id });
         });
@@ -86,10 +87,11 @@ public class AssetService(long appId, string accessToken, string outputFolder)
                     return Error("Unknown segment id " + id + " in " + file.Name);
                 content.Write(data);
             }
-            var sha256 = content.Length > 0 ? Convert.ToHexStringLower(SHA256.HashData(content.ToArray())) : "";
+            var bytes = content.ToArray();
+            var sha256 = bytes.Length > 0 ? Convert.ToHexStringLower(SHA256.HashData(bytes)) : "";
             if (sha256 != file.Value.GetProperty("sha256").GetString())
                 return Error("sha256 of " + file.Name + " does not match its segments");
-            files[file.Name] = content.ToArray();
+            files[file.Name] = bytes;
         }
         foreach (var file in files)
         {
