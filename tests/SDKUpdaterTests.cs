@@ -72,8 +72,9 @@ public class SDKUpdaterTests : IDisposable
     [Fact]
     public void InstallsEachValidListedSdkOnce()
     {
-        var list = "{\"versions\": [\"7.0.0\", \"7.1.0\", \"7.2.0\", \"../outside\"]}";
+        var list = "{\"versions\": [\"7.0.0\", \"7.0.9\", \"7.1.0\", \"7.2.0\", \"../outside\"]}";
         File.WriteAllText(Path.Combine(root, "site", "versions", "2017.4"), list);
+        File.WriteAllText(Path.Combine(root, "site", "sdks", "7.0.9.7z"), "not an archive");
         Publish("7.1.0", "guid-a");
         Publish("7.2.0", "guid-b");
         Publish("7.0.0", "guid-a");

@@ -145,10 +145,11 @@ class SDKUpdater
             CreateNoWindow = true
         };
 
-        var process = Process.Start(startInfo);
-        process.WaitForExit();
+        using (var process = Process.Start(startInfo)) {
+            process.WaitForExit();
 
-        return (process.ExitCode == 0);
+            return (process.ExitCode == 0);
+        }
     }
 
     private static bool ValidateSDK(string originSdkPath, string newSdkPath) {
@@ -236,18 +237,21 @@ class SDKUpdater
                 Console.WriteLine ("[UpdateAvailableSDKs] Download {0}{1} to {2}", RemoteSDKDownloadUrl, sdk, file);
                 webClient.DownloadFile(RemoteSDKDownloadUrl + sdk, file);
 				var destFile = file + "_unzipped";
-				UnZip(file, destFile);
 
-				if(ValidateSDK(BuiltinDefaultSDKVersion, destFile)){
+				if(UnZip(file, destFile) && ValidateSDK(BuiltinDefaultSDKVersion, destFile)){
 					CopyFolder(destFile, Path.Combine(SDKLocation, sdk));
 					Directory.Delete(destFile, true);
 					Console.WriteLine("[UpdateAvailableSDKs] Moved downloaded SDK {0} ---> {1}", destFile, Path.Combine(SDKLocation, sdk));
 				} else {
 					Console.WriteLine("[UpdateAvailableSDKs] SDK {0} is not valid. Cannot move it to {1}", destFile, Path.Combine(SDKLocation, sdk));
+					if (Directory.Exists(destFile))
+						Directory.Delete(destFile, true);
 				}
 
             } catch (WebException ex) {
                 Console.WriteLine ("UpdateAvailableSDK [{0}] failed to get SDK: {1}", sdk, ex);
+            } finally {
+                File.Delete(file);
             }
         }
     }
