@@ -185,6 +185,8 @@ namespace Uploader
                 else
                     missingSegmentIdParts[s.sha256] = s;
             });
+            // Known segments count as done, so the last upload reports the whole 60%.
+            uploadedFilesCount = sha2segmentId.Count;
 
             Parallel.ForEach(missingSegmentIdParts, new ParallelOptions { MaxDegreeOfParallelism = 4 }, keyPair =>
             {

@@ -10,6 +10,7 @@ namespace Uploader
     [Serializable]
     public class FilePartEntity
     {
+        [Newtonsoft.Json.JsonIgnore]
         public FileEntity parent;
         public long offset;
         public long size;

@@ -26,7 +26,7 @@ namespace Uploader
         /// </summary>
         public String POSTSegment(string url, NameValueCollection data, byte[] segmentData)
         {
-            byte[] response = UploadFile.UploadFiles(FB.UploadSegmentsURL, segmentData, data);
+            byte[] response = UploadFile.UploadFiles(url, segmentData, data);
             return System.Text.Encoding.UTF8.GetString(response);
         }
 
