@@ -127,8 +127,7 @@ namespace Uploader
             };
             var response = SendRequest("CreateSession", CreateSessionURL, data);
             var parsedResponse = Utils.FromJSON<SessionId>(response);
-            var sessionId = (parsedResponse != null) ? parsedResponse.session_id : 0;
-            return sessionId;
+            return (parsedResponse != null) ? parsedResponse.session_id : 0;
         }
 
         /// <summary>
@@ -173,7 +172,7 @@ namespace Uploader
             int uploadedFilesCount = 0;
             // The step is 0.6 divided by all unique segments; for example, 40 segments give 0.015
             // per upload.
-            float progressStep = (segments.Count != 0) ? (0.6f / (float)segments.Count) : 0.6f; // 60%
+            float progressStep = (segments.Count != 0) ? (0.6f / segments.Count) : 0.6f; // 60%
 
             // Known ids go straight into the map; the rest are keyed by hash, so each hash is
             // uploaded once.
@@ -198,7 +197,7 @@ namespace Uploader
                     sha2segmentId[sh.sha256] = sh.segmentId;
                 // Interlocked because up to four uploads finish concurrently.
                 int localValue = Interlocked.Increment(ref uploadedFilesCount);
-                if (!ReferenceEquals(intercom, null))
+                if (intercom != null)
                     intercom.ReportStatus(localValue * progressStep);
             });
 

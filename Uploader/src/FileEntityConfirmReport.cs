@@ -19,7 +19,7 @@ namespace Uploader
         public bool SameStateIgnoreShaValues(object obj)
         {
             var o = obj as FileEntityConfirmReport;
-            if (o == null) // instanceof
+            if (o == null)
             {
                 return false;
             }

@@ -101,8 +101,7 @@ namespace Uploader
             List<string> customFileList = intercom.ExtractListOfFiles();
             if (customFileList != null)
             {
-                var dict = Scanner.FindAllFilesFromArray(closestFolder, customFileList, out errors);
-                return dict;
+                return Scanner.FindAllFilesFromArray(closestFolder, customFileList, out errors);
             }
             if (File.Exists(path))
             {
@@ -181,7 +180,7 @@ namespace Uploader
             return 0;
         }
 
-        //  --test-mode-delete， artifauctsUrl
+        // --test-mode-delete artifactsUrl
         public static int Main(string[] args)
         {
             Console.WriteLine("Segment Uploader. Starting...");
