@@ -138,9 +138,9 @@ class SDKUpdater
         }
     }
 
-    private static bool UnZip(string file, string destFile) {
+    private static bool UnZip(string file, string destFolder) {
 		var startInfo = new ProcessStartInfo(sevenZPath) {
-            Arguments = "x -o\"" + destFile + "\" \"" + file + "\"",
+            Arguments = "x -o\"" + destFolder + "\" \"" + file + "\"",
             UseShellExecute = false,
             CreateNoWindow = true
         };
@@ -236,16 +236,16 @@ class SDKUpdater
                 webClient.Headers.Add("user-agent", "Mozilla/5.0 (Macintosh; Intel Mac OS X 10.11; rv:46.0) Gecko/20100101 Firefox/46.0");
                 Console.WriteLine ("[UpdateAvailableSDKs] Download {0}{1} to {2}", RemoteSDKDownloadUrl, sdk, file);
                 webClient.DownloadFile(RemoteSDKDownloadUrl + sdk, file);
-				var destFile = file + "_unzipped";
+				var destFolder = file + "_unzipped";
 
-				if(UnZip(file, destFile) && ValidateSDK(BuiltinDefaultSDKVersion, destFile)){
-					CopyFolder(destFile, Path.Combine(SDKLocation, sdk));
-					Directory.Delete(destFile, true);
-					Console.WriteLine("[UpdateAvailableSDKs] Moved downloaded SDK {0} ---> {1}", destFile, Path.Combine(SDKLocation, sdk));
+				if(UnZip(file, destFolder) && ValidateSDK(BuiltinDefaultSDKVersion, destFolder)){
+					CopyFolder(destFolder, Path.Combine(SDKLocation, sdk));
+					Directory.Delete(destFolder, true);
+					Console.WriteLine("[UpdateAvailableSDKs] Moved downloaded SDK {0} ---> {1}", destFolder, Path.Combine(SDKLocation, sdk));
 				} else {
-					Console.WriteLine("[UpdateAvailableSDKs] SDK {0} is not valid. Cannot move it to {1}", destFile, Path.Combine(SDKLocation, sdk));
-					if (Directory.Exists(destFile))
-						Directory.Delete(destFile, true);
+					Console.WriteLine("[UpdateAvailableSDKs] SDK {0} is not valid. Cannot move it to {1}", destFolder, Path.Combine(SDKLocation, sdk));
+					if (Directory.Exists(destFolder))
+						Directory.Delete(destFolder, true);
 				}
 
             } catch (WebException ex) {
